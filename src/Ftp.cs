@@ -1028,7 +1028,7 @@ namespace Veltario.Ftp
         {
             lock(this)
             {
-                string fullName= LocalDirInfo.FullName + "\\" + localFile;
+                string fullName= LocalDirInfo.FullName + Path.DirectorySeparatorChar + localFile;
                 FileInfo dlFile=new FileInfo(fullName);
                 FtpException caught=null;
         
@@ -1190,7 +1190,7 @@ namespace Veltario.Ftp
                     return Download(localFile,remoteFile);
                 else
                 {
-                    FileInfo ret=new FileInfo(LocalDirInfo.FullName + "\\" + localFile);
+                    FileInfo ret=new FileInfo(LocalDirInfo.FullName + Path.DirectorySeparatorChar + localFile);
                     FileInfo part=new FileInfo((DateTime.Now.Ticks-621355968000000000)/10000+".tmp");
                     FileStream targetFile=null,sourceFile=null;
                     BufferedStream bsfd=null;
@@ -1446,7 +1446,7 @@ namespace Veltario.Ftp
         {
             lock(this)
             {
-                Upload(new FileInfo(LocalDirInfo.FullName + "\\" + localFile),remoteFile,append);
+                Upload(new FileInfo(LocalDirInfo.FullName + Path.DirectorySeparatorChar + localFile),remoteFile,append);
             }
         }
 
@@ -1558,7 +1558,7 @@ namespace Veltario.Ftp
         {
             lock(this)
             {
-                ResumeUpload(new FileInfo(LocalDirInfo.FullName+"\\"+localFile),off);
+                ResumeUpload(new FileInfo(LocalDirInfo.FullName+Path.DirectorySeparatorChar+localFile),off);
             }
         } // End of ResumeUpload(String localFile,long off)
 
@@ -1864,6 +1864,50 @@ namespace Veltario.Ftp
 
             return offset;
         }// End of Image
+
+        /// <summary>
+        /// ASCII transfer: lines end in CR LF on the wire and in the local line end on disk
+        /// (RFC-959, p.8); the text is read and written in WireEncoding and DiskEncoding
+        /// </summary>
+        /// <param name="transmitFile">file to transmit</param>
+        /// <param name="destinationFile">file to write to</param>
+        /// <param name="mode">transmit mode</param>
+        /// <param name="offset">IO offset</param>
+        /// <param name="size">bytes to transmit</param>
+        /// <returns>bytes transmitted</returns>
+        private long Ascii(System.IO.BufferedStream transmitFile,System.IO.BufferedStream destinationFile,
+                            TransmitModes mode, long offset, long size) 
+        {
+            Encoding wire = (serverEnc != null) ? serverEnc : Encoding.Default;
+            Encoding disk = (localEnc != null) ? localEnc : Encoding.Default;
+            bool download = (mode == TransmitModes.Download);
+            Encoding source = download ? wire : disk;
+            Encoding encoder = download ? disk : wire;
+            Decoder decoder = source.GetDecoder();
+            string lineEnd = download ? CRLF : Environment.NewLine;
+            string newLineEnd = download ? Environment.NewLine : CRLF;
+            byte[] buffer=new byte[blockTransferSize];
+            char[] chars=new char[source.GetMaxCharCount(blockTransferSize)];
+            string pending = "";                            // start of a line end split between blocks
+            int msgLength=0;
+
+            while((msgLength = transmitFile.Read(buffer,0,buffer.Length)) > 0 && !interrupted)
+            {
+                string text = pending + new string(chars, 0, decoder.GetChars(buffer, 0, msgLength, chars, 0));
+                int keep = (lineEnd.Length > 1 && text.EndsWith(lineEnd.Substring(0, 1))) ? 1 : 0;
+                pending = text.Substring(text.Length - keep);
+                byte[] bytes = encoder.GetBytes(text.Substring(0, text.Length - keep).Replace(lineEnd, newLineEnd));
+                destinationFile.Write(bytes,0,bytes.Length);
+                destinationFile.Flush();
+                offset += msgLength;                        // increase offset
+                OnFtpProgress(this,new FtpProgressEventArgs(targetFile,targetPath,mode, TransferModes.Ascii, offset, size));
+            }
+            byte[] rest = encoder.GetBytes(pending);
+            destinationFile.Write(rest,0,rest.Length);
+            destinationFile.Flush();
+
+            return offset;
+        }// End of Ascii
 
         /// <summary>
         /// redefined length method
@@ -2636,7 +2680,7 @@ namespace Veltario.Ftp
         {
             lock(this)
             {
-                FileInfo fd=new FileInfo(LocalDirInfo.FullName + "\\" + directoryName);
+                FileInfo fd=new FileInfo(LocalDirInfo.FullName + Path.DirectorySeparatorChar + directoryName);
                 CheckTree(fd);
                 if( !(File.Exists(fd.FullName) || Directory.Exists(fd.FullName)))
                     Directory.CreateDirectory(fd.FullName);

@@ -222,7 +222,7 @@ namespace Veltario.Ftp
 			System.Text.StringBuilder sb = new System.Text.StringBuilder(st.NextToken());		
 			while (st.HasMoreTokens()) sb.Append(" " + st.NextToken());
 			file.Filename = sb.ToString();
-			file.Style = DirectoryStyles.NT;
+			file.Style = DirectoryStyles.MsDos;
 			return file;
 		}
 	}
