@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Veltario.Ftp;
+using Xunit;
+
+// Servers and proxies share the machine's ports and the evaluation record: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Veltario.Ftp.Tests
+{
+	/// <summary>Starts the real servers on 127.0.0.1 and stops them.</summary>
+	public static class Servers
+	{
+		public static Process Start(string program, params string[] arguments)
+		{
+			ProcessStartInfo info = new ProcessStartInfo(program, arguments)
+			{
+				WorkingDirectory = AppContext.BaseDirectory,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+			};
+			Process process = Process.Start(info);
+			process.ErrorDataReceived += delegate { };
+			process.BeginErrorReadLine();
+			return process;
+		}
+
+		public static void Stop(Process process)
+		{
+			process.Kill(true);
+			process.WaitForExit();
+		}
+
+		public static int FreePort()
+		{
+			System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		public static void WaitForPort(int port)
+		{
+			for (int i = 0; ; i++)
+			{
+				try
+				{
+					new System.Net.Sockets.TcpClient("127.0.0.1", port).Close();
+					return;
+				}
+				catch (SocketException) when (i < 100)
+				{
+					Thread.Sleep(100);
+				}
+			}
+		}
+
+		public static string NewDir()
+		{
+			return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "veltario-ftp-" + Guid.NewGuid().ToString("N"))).FullName;
+		}
+	}
+
+	/// <summary>pyftpdlib (tests/ftpserver.py) over a temporary root; user "user", password "secret".</summary>
+	public class FtpServer : IDisposable
+	{
+		public const string User = "user";
+		public const string Password = "secret";
+		public readonly string Root = Servers.NewDir();
+		public readonly int Port;
+		private readonly string locals = Servers.NewDir();
+		private readonly Process process;
+
+		public FtpServer() : this("plain") { }
+
+		internal FtpServer(string mode, int timeout = 300, string certificate = "trusted")
+		{
+			process = Servers.Start("/usr/bin/python3", "ftpserver.py", Root, mode, timeout.ToString(), certificate + ".crt", certificate + ".key");
+			Port = int.Parse(process.StandardOutput.ReadLine());
+		}
+
+		/// <summary>A client for this server, with a new empty local folder as LocalDir.</summary>
+		public Ftp Client()
+		{
+			Ftp ftp = new Ftp("127.0.0.1", User, Password, Port);
+			ftp.LocalDir = Directory.CreateDirectory(Path.Combine(locals, Guid.NewGuid().ToString("N"))).FullName;
+			return ftp;
+		}
+
+		public Ftp Connected()
+		{
+			Ftp ftp = Client();
+			ftp.Connect();
+			return ftp;
+		}
+
+		public string Remote(string name) { return Path.Combine(Root, name); }
+
+		public void Dispose()
+		{
+			Servers.Stop(process);
+			Directory.Delete(Root, true);
+			Directory.Delete(locals, true);
+		}
+	}
+}
