@@ -269,7 +269,12 @@ namespace Veltario.Ftp
 			get {
 				lock(this) {
 					ensureOpen();
-					if (this.stream == null) this.stream = new SocketStream(this.socket);
+					if (this.stream == null) {
+						this.stream = new SocketStream(this.socket);
+						// secure a new connection on its first use: a data connection only once its command is sent (RFC 4217)
+						try { if (Protect) ensureProtected(); }
+						catch (System.Exception ex) { throw new FtpException (ex.Message, ex); }
+					}
 					return this.stream;
 				}
 			}
@@ -353,8 +358,6 @@ namespace Veltario.Ftp
 					this.socket = (Org.Mentalis.Security.Ssl.SecureSocket)listener.Accept();
 					// set socket parameters
 					setSocketOptions(this.socket, timeout, linger);
-					// establish ssl/tls connection
-					if (Protect) ensureProtected();
 				}
 				catch (System.Exception ex) {
 					throw new FtpException (ex.Message, ex);
@@ -369,7 +372,6 @@ namespace Veltario.Ftp
 					this.socket = connector.OpenConnection(host, port);
 					// set connection parameters
 					setSocketOptions(this.socket, timeout, linger);
-					if (Protect) ensureProtected();
 				}
 				catch (System.Exception ex) {
 					shutdown(ref socket);
