@@ -29,13 +29,9 @@ namespace Veltario.Ftp
 			// Packs the bytes in network order so that the shifts below write them back in their
 			// original order.
 			long ip = (uint)(address[0] + (address[1] << 8) + (address[2] << 16) + (address[3] << 24));
-			string remoteAddress = remoteEndPoint.Address.ToString();
 
-			// 8 header bytes plus the user id and its terminating zero; the extra space for the
-			// address text stays zero.
+			// 8 header bytes plus the user id and its terminating zero.
 			int length = 9 + user.Length;
-			if (remoteAddress != null)
-				length += remoteAddress.Length + 1;
 			int port = remoteEndPoint.Port;
 
 			byte[] buffer = new byte[length];

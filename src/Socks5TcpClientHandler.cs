@@ -46,7 +46,7 @@ namespace Veltario.Ftp
 				case 0x01:	// GSSAPI
 					return;
 				case 0x02:	// username/ password
-					// sub negotiation (version 5)
+					// sub negotiation (version 1, RFC 1929)
 					buffer = new byte[3 + proxyUser.Length + proxyPassword.Length]; 
 					
 					// The username starts at offset 2, right after the version and length bytes.
@@ -63,8 +63,8 @@ namespace Veltario.Ftp
 													  buffer,
 													  3 + proxyUser.Length);
 
-					// SOCKS version 5
-					buffer[0] = 5;
+					// sub negotiation version 1
+					buffer[0] = 1;
 
 					// length of proxy username
 					buffer[1] = (byte)proxyUser.Length;
@@ -76,7 +76,7 @@ namespace Veltario.Ftp
 
 					buffer = new byte[2];
 					Receive(buffer, 0, 2);
-					if (buffer[0] != 5)
+					if (buffer[0] != 1)
 						throw new Exception("Socks5 invalid response");
 					if (buffer[1] != 0)
 						throw new Exception("Socks5 authentication failed");

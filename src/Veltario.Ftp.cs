@@ -524,13 +524,13 @@ namespace Veltario.Ftp
 						authentications = new byte[3 + proxyUser.Length + proxyPassword.Length];
 						System.Text.Encoding.Default.GetBytes(proxyUser, 0, proxyUser.Length, authentications, 2);
 						System.Text.Encoding.Default.GetBytes(proxyPassword, 0, proxyPassword.Length, authentications, 3 + proxyUser.Length);
-						authentications[0] = 5;
+						authentications[0] = 1; // sub negotiation version 1 (RFC 1929)
 						authentications[1] = (byte)proxyUser.Length;
 						authentications[2 + proxyUser.Length] = (byte)proxyPassword.Length;
 						socket.Send(authentications, 0, authentications.Length, SocketFlags.None);
 						authentications = new byte[2];
 						socket.Receive(authentications, 0, 2, SocketFlags.None);
-						if ((authentications[0] != 5) || (authentications[1] != 0))
+						if ((authentications[0] != 1) || (authentications[1] != 0))
 							throw new System.IO.IOException(ErrorMessage + ": " + authentications[0] + ", " + authentications[1]);
 						return;
 					}
