@@ -12,7 +12,8 @@ namespace Veltario.Ftp
 	{
 		public TcpClient() : base() { }
 		public TcpClient(IPEndPoint remoteEndPoint) : base(remoteEndPoint) { }
-		public TcpClient(string hostname, int port) : base(hostname, port) { }
+		// IPv4, like the rest of the library: the local address goes into PORT
+		public TcpClient(string hostname, int port) : base(AddressFamily.InterNetwork) { Connect(hostname, port); }
 
 		public new EndPoint LocalEndpoint
 		{
