@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -63,6 +64,38 @@ namespace Veltario.Ftp.Tests
 		public static string NewDir()
 		{
 			return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "veltario-ftp-" + Guid.NewGuid().ToString("N"))).FullName;
+		}
+	}
+
+	/// <summary>A SOCKS proxy on 127.0.0.1: microsocks for SOCKS5, danted for SOCKS4.</summary>
+	public sealed class Proxy : IDisposable
+	{
+		public readonly int Port = Servers.FreePort();
+		private readonly Process process;
+		private readonly string config = Path.GetTempFileName();
+
+		/// <summary>microsocks, asking for the user and password when they are given.</summary>
+		public Proxy(string user, string password)
+		{
+			string[] login = (user == null) ? new string[0] : new[] { "-u", user, "-P", password };
+			process = Servers.Start("/usr/bin/microsocks", new[] { "-i", "127.0.0.1", "-p", Port.ToString() }.Concat(login).ToArray());
+			Servers.WaitForPort(Port);
+		}
+
+		/// <summary>danted, for SOCKS4.</summary>
+		public Proxy()
+		{
+			File.WriteAllText(config, "logoutput: stderr\ninternal: 127.0.0.1 port = " + Port + "\nexternal: 127.0.0.1\n"
+				+ "clientmethod: none\nsocksmethod: none\n"
+				+ "client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }\nsocks pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }\n");
+			process = Servers.Start("/usr/sbin/danted", "-f", config);
+			Servers.WaitForPort(Port);
+		}
+
+		public void Dispose()
+		{
+			Servers.Stop(process);
+			File.Delete(config);
 		}
 	}
 

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Veltario.Ftp.Tests
+{
+	/// <summary>pyftpdlib behind danted (SOCKS4) and microsocks (SOCKS5, without and with a login).</summary>
+	public class ProxyServers : IDisposable
+	{
+		public readonly FtpServer Ftp = new FtpServer();
+		public readonly Proxy Socks4 = new Proxy();
+		public readonly Proxy Socks5 = new Proxy(null, null);
+		public readonly Proxy Socks5Login = new Proxy("proxyuser", "proxysecret");
+
+		public void Dispose()
+		{
+			Socks4.Dispose();
+			Socks5.Dispose();
+			Socks5Login.Dispose();
+			Ftp.Dispose();
+		}
+	}
+
+	public class ConnectionTests : IClassFixture<ProxyServers>
+	{
+		private static readonly byte[] Content = { 0, 13, 10, 1, 255 };
+		private readonly ProxyServers servers;
+
+		public ConnectionTests(ProxyServers servers) { this.servers = servers; }
+
+		private Ftp Client(bool socketConnection)
+		{
+			Ftp ftp = servers.Ftp.Client();
+			if (socketConnection)
+			{
+				ftp.CommandConnection = new SocketConnection();
+				ftp.DataConnection = new SocketConnection();
+			}
+			return ftp;
+		}
+
+		private void ThroughProxy(Ftp ftp, ProxyTypes type, Proxy proxy, string user, string password)
+		{
+			ftp.ProxyType = type;
+			ftp.ProxyHostname = "127.0.0.1";
+			ftp.ProxyPort = proxy.Port;
+			ftp.ProxyUsername = user;
+			ftp.ProxyPassword = password;
+		}
+
+		private void UploadAndDownload(Ftp ftp, string name)
+		{
+			ftp.Upload(Content, name);
+			Assert.Equal(Content, File.ReadAllBytes(servers.Ftp.Remote(name)));
+			MemoryStream copy = new MemoryStream();
+			ftp.Download(copy, name);
+			Assert.Equal(Content, copy.ToArray());
+		}
+
+		[Theory]
+		[InlineData(ProxyTypes.Socks4, false, false)]
+		[InlineData(ProxyTypes.Socks5, false, false)]
+		[InlineData(ProxyTypes.Socks5, true, false)]
+		[InlineData(ProxyTypes.Socks4, false, true)]
+		[InlineData(ProxyTypes.Socks5, false, true)]
+		[InlineData(ProxyTypes.Socks5, true, true)]
+		public void ListsAndDownloadsThroughProxy(ProxyTypes type, bool login, bool socketConnection)
+		{
+			string name = "proxy-" + type + login + socketConnection + ".bin";
+			File.WriteAllBytes(servers.Ftp.Remote(name), Content);
+			using Ftp ftp = Client(socketConnection);
+			Proxy proxy = (type == ProxyTypes.Socks4) ? servers.Socks4 : login ? servers.Socks5Login : servers.Socks5;
+			ThroughProxy(ftp, type, proxy, login ? "proxyuser" : "", login ? "proxysecret" : "");
+			ftp.Connect();
+			Assert.Contains(name, ftp.GetNameListing("").ToArray());
+			MemoryStream copy = new MemoryStream();
+			ftp.Download(copy, name);
+			Assert.Equal(Content, copy.ToArray());
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void WrongProxyPasswordGivesFtpException(bool socketConnection)
+		{
+			using Ftp ftp = Client(socketConnection);
+			ThroughProxy(ftp, ProxyTypes.Socks5, servers.Socks5Login, "proxyuser", "wrong");
+			Assert.Throws<FtpException>(() => ftp.Connect());
+		}
+
+		[Theory]
+		[InlineData(true, true, false)]
+		[InlineData(false, false, false)]
+		[InlineData(false, false, true)]
+		[InlineData(true, false, false)]
+		[InlineData(true, false, true)]
+		public void TransfersWithoutProxy(bool socketConnection, bool passive, bool fixedDataPort)
+		{
+			using Ftp ftp = Client(socketConnection);
+			ftp.Passive = passive;
+			if (fixedDataPort) ftp.DataPort = Servers.FreePort();
+			ftp.Connect();
+			UploadAndDownload(ftp, "direct-" + socketConnection + passive + fixedDataPort + ".bin");
+		}
+	}
+}
