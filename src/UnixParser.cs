@@ -30,8 +30,9 @@ namespace Veltario.Ftp
 		{
 			if (file.Date == null || file.Time == null)
 				throw new FtpException("File date or time is null");
-			// Parsing uses the given culture; with a null locale the current culture applies.
-			DateTime date = DateTime.Parse(file.Date + " " + file.Time, locale);
+			// Parsing uses the given culture; with a null locale the current culture applies. The
+			// time goes first: "Jan 15 12:34" would read as today at 15:12.
+			DateTime date = DateTime.Parse(file.Time + " " + file.Date, locale);
 			
 			if (zone == null)
 				return date;
