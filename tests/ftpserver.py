@@ -33,4 +33,4 @@ handler.auth_failed_timeout = 0
 logging.basicConfig(level=logging.ERROR)
 server = FTPServer(("127.0.0.1", 0), handler)
 print(server.address[1], flush=True)
-server.serve_forever()
+server.serve_forever(timeout=0.2)  # a set poll timeout keeps the idle timer (421) running
