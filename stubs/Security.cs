@@ -50,17 +50,13 @@ namespace Org.Mentalis.Security.Ssl
 	public class SecureSocket
 	{
 		private readonly Socket socket;
-		private SecurityOptions options;
 		private Stream stream;
 
+		/// <summary>A plain socket until ChangeSecurityProtocol secures it.</summary>
 		public SecureSocket(AddressFamily addressFamily, SocketType socketType, ProtocolType protocolType, SecurityOptions options)
-			: this(new Socket(addressFamily, socketType, protocolType), options) { }
+			: this(new Socket(addressFamily, socketType, protocolType)) { }
 
-		private SecureSocket(Socket socket, SecurityOptions options)
-		{
-			this.socket = socket;
-			this.options = options;
-		}
+		private SecureSocket(Socket socket) { this.socket = socket; }
 
 		public EndPoint LocalEndPoint { get { return socket.LocalEndPoint; } }
 		public ProtocolType ProtocolType { get { return socket.ProtocolType; } }
@@ -77,7 +73,7 @@ namespace Org.Mentalis.Security.Ssl
 		public void Connect(EndPoint remoteEndPoint) { socket.Connect(remoteEndPoint); }
 		public void Bind(EndPoint localEndPoint) { socket.Bind(localEndPoint); }
 		public void Listen(int backlog) { socket.Listen(backlog); }
-		public SecureSocket Accept() { return new SecureSocket(socket.Accept(), options); }
+		public SecureSocket Accept() { return new SecureSocket(socket.Accept()); }
 
 		public int Send(byte[] buffer, int offset, int size, SocketFlags flags)
 		{
@@ -96,7 +92,6 @@ namespace Org.Mentalis.Security.Ssl
 		/// <summary>Runs the client handshake with the system's TLS versions.</summary>
 		public void ChangeSecurityProtocol(SecurityOptions options)
 		{
-			this.options = options;
 			if (options.Protocol == SecureProtocol.None || options.Entity != ConnectionEnd.Client) return;
 			SslStream ssl = new SslStream(Stream, false, VerifyServer);
 			ssl.AuthenticateAsClient(((IPEndPoint)socket.RemoteEndPoint).Address.ToString());
