@@ -13,6 +13,7 @@ namespace Veltario.Ftp.Tests
 		/// <summary>Constructs an Ftp with the evaluation record holding the text (none when null), restores the record, and gives what was printed.</summary>
 		private static string Construct(string record)
 		{
+			Directory.CreateDirectory(Path.GetDirectoryName(Record));
 			string saved = File.Exists(Record) ? File.ReadAllText(Record) : null;
 			TextWriter console = Console.Out;
 			StringWriter output = new StringWriter();
@@ -37,7 +38,6 @@ namespace Veltario.Ftp.Tests
 		[Fact]
 		public void FirstUseIsDayOne()
 		{
-			new Ftp().Dispose(); // makes sure the record's folder exists
 			Assert.Contains("day 1 of your", Construct(null));
 		}
 
