@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Xunit;
 
 namespace Veltario.Ftp.Tests
@@ -48,15 +47,6 @@ namespace Veltario.Ftp.Tests
 			ftp.ProxyPassword = password;
 		}
 
-		private void UploadAndDownload(Ftp ftp, string name)
-		{
-			ftp.Upload(Content, name);
-			Assert.Equal(Content, File.ReadAllBytes(servers.Ftp.Remote(name)));
-			MemoryStream copy = new MemoryStream();
-			ftp.Download(copy, name);
-			Assert.Equal(Content, copy.ToArray());
-		}
-
 		[Theory]
 		[InlineData(ProxyTypes.Socks4, false, false)]
 		[InlineData(ProxyTypes.Socks5, false, false)]
@@ -64,18 +54,13 @@ namespace Veltario.Ftp.Tests
 		[InlineData(ProxyTypes.Socks4, false, true)]
 		[InlineData(ProxyTypes.Socks5, false, true)]
 		[InlineData(ProxyTypes.Socks5, true, true)]
-		public void ListsAndDownloadsThroughProxy(ProxyTypes type, bool login, bool socketConnection)
+		public void TransfersThroughProxy(ProxyTypes type, bool login, bool socketConnection)
 		{
-			string name = "proxy-" + type + login + socketConnection + ".bin";
-			File.WriteAllBytes(servers.Ftp.Remote(name), Content);
 			using Ftp ftp = Client(socketConnection);
 			Proxy proxy = (type == ProxyTypes.Socks4) ? servers.Socks4 : login ? servers.Socks5Login : servers.Socks5;
 			ThroughProxy(ftp, type, proxy, login ? "proxyuser" : "", login ? "proxysecret" : "");
 			ftp.Connect();
-			Assert.Contains(name, ftp.GetNameListing("").ToArray());
-			MemoryStream copy = new MemoryStream();
-			ftp.Download(copy, name);
-			Assert.Equal(Content, copy.ToArray());
+			servers.Ftp.RoundTrip(ftp, "proxy-" + type + login + socketConnection + ".bin", Content);
 		}
 
 		[Theory]
@@ -100,7 +85,7 @@ namespace Veltario.Ftp.Tests
 			ftp.Passive = passive;
 			if (fixedDataPort) ftp.DataPort = Servers.FreePort();
 			ftp.Connect();
-			UploadAndDownload(ftp, "direct-" + socketConnection + passive + fixedDataPort + ".bin");
+			servers.Ftp.RoundTrip(ftp, "direct-" + socketConnection + passive + fixedDataPort + ".bin", Content);
 		}
 	}
 }

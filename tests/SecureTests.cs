@@ -34,15 +34,6 @@ namespace Veltario.Ftp.Tests
 
 		public SecureTests(TlsServers servers) { this.servers = servers; }
 
-		private static void UploadListAndDownload(Ftp ftp, string name)
-		{
-			ftp.Upload(Content, name);
-			Assert.Contains(name, ftp.GetNameListing("").ToArray());
-			MemoryStream copy = new MemoryStream();
-			ftp.Download(copy, name);
-			Assert.Equal(Content, copy.ToArray());
-		}
-
 		[Fact]
 		public void ExplicitTlsTransfersInPassiveAndActiveMode()
 		{
@@ -50,9 +41,9 @@ namespace Veltario.Ftp.Tests
 			ftp.ConnectionType = Ftp.AUTH_TLS;
 			ftp.Connect();
 			Assert.StartsWith("200 Protection set to Private", ftp.IssueCommand("PROT P"));
-			UploadListAndDownload(ftp, "passive.bin");
+			servers.Explicit.RoundTrip(ftp, "passive.bin", Content);
 			ftp.Passive = false;
-			UploadListAndDownload(ftp, "active.bin");
+			servers.Explicit.RoundTrip(ftp, "active.bin", Content);
 		}
 
 		[Fact]
@@ -61,7 +52,7 @@ namespace Veltario.Ftp.Tests
 			using Ftp ftp = servers.Implicit.Client();
 			ftp.ConnectionType = Ftp.IMPLICIT_SSL;
 			ftp.Connect();
-			UploadListAndDownload(ftp, "implicit.bin");
+			servers.Implicit.RoundTrip(ftp, "implicit.bin", Content);
 		}
 
 		[Fact]
@@ -83,7 +74,7 @@ namespace Veltario.Ftp.Tests
 			ftp.ConnectionType = Ftp.AUTH_TLS;
 			ftp.Passive = false;
 			ftp.Connect();
-			UploadListAndDownload(ftp, "certificate.bin");
+			servers.Explicit.RoundTrip(ftp, "certificate.bin", Content);
 		}
 	}
 }

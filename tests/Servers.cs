@@ -134,6 +134,17 @@ namespace Veltario.Ftp.Tests
 
 		public string Remote(string name) { return Path.Combine(Root, name); }
 
+		/// <summary>Uploads the bytes, finds them in a name listing and on the server, and downloads them back.</summary>
+		public void RoundTrip(Ftp ftp, string name, byte[] content)
+		{
+			ftp.Upload(content, name);
+			Assert.Contains(name, ftp.GetNameListing("").ToArray());
+			Assert.Equal(content, File.ReadAllBytes(Remote(name)));
+			MemoryStream copy = new MemoryStream();
+			ftp.Download(copy, name);
+			Assert.Equal(content, copy.ToArray());
+		}
+
 		public void Dispose()
 		{
 			Servers.Stop(process);
