@@ -103,13 +103,13 @@ namespace Veltario.Ftp
 			if (isLongFormat)
 			{
 				file.Group = tempSize;
-				// A size that is not a number, or one over Int32, throws and ends the whole parse.
-				file.Size = Convert.ToInt32(st.NextToken());
+				// A size that is not a number throws and ends the whole parse.
+				file.Size = Convert.ToInt64(st.NextToken());
 			}
 			else
 			{
 				file.Group = "";
-				file.Size = Convert.ToInt32(tempSize);
+				file.Size = Convert.ToInt64(tempSize);
 			}
 			
 			file.Date = st.NextToken() + " " + st.NextToken();

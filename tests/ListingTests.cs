@@ -55,14 +55,14 @@ namespace Veltario.Ftp.Tests
 		{
 			ArrayList files = Parse(new UnixParser(),
 				"total 3\r\n" +
-				"-rw-r--r--   1 owner    group        1234 Jan 15 12:34 a file.txt\r\n" +
-				"drwxr-xr-x   2 owner                4096 Feb  3  2020 folder\r\n" +
+				"-rw-r--r--   1 owner    group  3000000000 Jan 15 12:34 a file.txt\r\n" +
+				"drwxr-xr-x   2 owner          5000000000 Feb  3  2020 folder\r\n" +
 				"lrwxrwxrwx   1 owner    group           9 Mar  1 08:00 link -> a file.txt\r\n");
 			Assert.Equal(3, files.Count);
 			FtpFile file = (FtpFile)files[0], folder = (FtpFile)files[1], link = (FtpFile)files[2];
-			Assert.Equal(("a file.txt", 1234L, "owner", "group", false), (file.Filename, file.Size, file.Owner, file.Group, file.IsDirectory));
+			Assert.Equal(("a file.txt", 3000000000L, "owner", "group", false), (file.Filename, file.Size, file.Owner, file.Group, file.IsDirectory));
 			Assert.Equal(new DateTime(DateTime.Today.Year, 1, 15, 12, 34, 0), file.FtpFileParser.GetDateTime(file, null, CultureInfo.InvariantCulture));
-			Assert.Equal(("folder", 4096L, "", true), (folder.Filename, folder.Size, folder.Group, folder.IsDirectory));
+			Assert.Equal(("folder", 5000000000L, "", true), (folder.Filename, folder.Size, folder.Group, folder.IsDirectory));
 			Assert.Equal(new DateTime(2020, 2, 3), folder.FtpFileParser.GetDateTime(folder, null, CultureInfo.InvariantCulture));
 			Assert.Equal(("link", "a file.txt", true), (link.Filename, link.LinkTarget, link.Link));
 		}
