@@ -144,12 +144,11 @@ namespace Veltario.Ftp
           hier--;
           if(hier < 0) break;
           // Drop a trailing separator, then the last path component, to get the parent. For
-          // example, "C:\a\b\" becomes "C:\a\b" and then "C:\a".
+          // example, "C:\a\b\" becomes "C:\a\b" and then "C:\a"; "/a" becomes "/".
           if(currDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
             currDir = currDir.Substring(0, currDir.Length -
               Path.DirectorySeparatorChar.ToString().Length);
-          currDir = currDir.Substring(0,
-            currDir.LastIndexOf(Path.DirectorySeparatorChar.ToString()));
+          currDir = Path.GetDirectoryName(currDir);
           FileInfo fp = new FileInfo(currDir);
           list = Directory.GetFileSystemEntries(fp.FullName);
           continue;
@@ -266,11 +265,10 @@ namespace Veltario.Ftp
 				{
 					i++;
 					// "*" tries every remaining suffix of line, longest match for the star first,
-					// against the rest of the pattern. The rest still contains later alternatives,
-					// so a "|" there also ends the recursive match.
+					// against the rest of this alternative only: a later one must match the whole line.
 					for(int e=line.Length;e>=j;e--)
 					{
-						if(Match(pattern.Substring(i), line.Substring(e)))
+						if(Match(pattern.Substring(i).Split('|')[0], line.Substring(e)))
 							return true;
 					}
 					break;

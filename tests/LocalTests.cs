@@ -55,6 +55,7 @@ namespace Veltario.Ftp.Tests
 			Assert.True(DiskIterator.Match("a*c", "ac"));
 			Assert.True(DiskIterator.Match("*.txt|*.log", "x.log"));
 			Assert.False(DiskIterator.Match("*.txt|*.log", "x.bin"));
+			Assert.False(DiskIterator.Match("*x|abc", "zabc"));
 		}
 	}
 }
