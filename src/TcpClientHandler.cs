@@ -28,8 +28,8 @@ namespace Veltario.Ftp
 
 		protected void Receive(byte[] buffer, int offset, int size)
 		{
-			// A single Read may return fewer bytes than requested.
-			stream.Read(buffer, offset, size);
+			// A single Read may return fewer bytes than requested: read until all have come.
+			stream.ReadExactly(buffer, offset, size);
 		}
 
 	}

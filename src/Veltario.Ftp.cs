@@ -461,6 +461,12 @@ namespace Veltario.Ftp
 				socket.Connect(new IPEndPoint(Dns.Resolve(host).AddressList[0], port));
 				return socket;
 			}
+			// a proxy may send its reply in several pieces: read until all of it has come
+			protected static void receive(Org.Mentalis.Security.Ssl.SecureSocket socket, byte[] buffer, int size) {
+				for (int read = 0, n; read < size; read += n)
+					if ((n = socket.Receive(buffer, read, size - read, SocketFlags.None)) == 0)
+						throw new System.IO.IOException("proxy closed the connection");
+			}
 		}
 		private class Socks4Connector : Connector
 		{
@@ -485,7 +491,7 @@ namespace Veltario.Ftp
 
 				Encoding.Default.GetBytes(proxyUser, 0, proxyUser.Length, format, 8);
 				socket.Send(format, 0, format.Length, SocketFlags.None);
-				socket.Receive(format, 0, 8, SocketFlags.None);
+				receive(socket, format, 8);
 
 				byte code = format[1];
 				const byte granted = 90;
@@ -514,7 +520,7 @@ namespace Veltario.Ftp
 				socket.Send(authentications, 0, 4, SocketFlags.None);
 
 				authentications = new byte[2];
-				socket.Receive(authentications, 0, 2, SocketFlags.None);
+				receive(socket, authentications, 2);
 				if (authentications[0] != 5)
 					throw new System.IO.IOException(ErrorMessage + ": " + authentications[0]);
 				switch (authentications[1]) {
@@ -529,7 +535,7 @@ namespace Veltario.Ftp
 						authentications[2 + proxyUser.Length] = (byte)proxyPassword.Length;
 						socket.Send(authentications, 0, authentications.Length, SocketFlags.None);
 						authentications = new byte[2];
-						socket.Receive(authentications, 0, 2, SocketFlags.None);
+						receive(socket, authentications, 2);
 						if ((authentications[0] != 1) || (authentications[1] != 0))
 							throw new System.IO.IOException(ErrorMessage + ": " + authentications[0] + ", " + authentications[1]);
 						return;
@@ -550,13 +556,13 @@ namespace Veltario.Ftp
 				connect[connect.Length - 1] = (byte)(port & 0xff);
 				socket.Send(connect, 0, connect.Length, SocketFlags.None);
 				connect = new byte[4];
-				socket.Receive(connect, 0, connect.Length, SocketFlags.None);
+				receive(socket, connect, connect.Length);
 
 				if ((connect[0] != 5) || (connect[1] != 0))
 					throw new System.IO.IOException(ErrorMessage + ": " + connect[0] + ", " + connect[1]);
 
 				connect = new byte[6];
-				socket.Receive(connect, 0, connect.Length, SocketFlags.None);
+				receive(socket, connect, connect.Length);
 			}
 		}
 	}

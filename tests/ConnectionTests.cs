@@ -1,4 +1,7 @@
 using System;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Veltario.Ftp.Tests
@@ -71,6 +74,29 @@ namespace Veltario.Ftp.Tests
 			using Ftp ftp = Client(socketConnection);
 			ThroughProxy(ftp, ProxyTypes.Socks5, servers.Socks5Login, "proxyuser", "wrong");
 			Assert.Throws<FtpException>(() => ftp.Connect());
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ProxyReplyInPiecesIsReadWhole(bool socketConnection)
+		{
+			System.Net.Sockets.TcpListener proxy = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			proxy.Start();
+			Task reply = Task.Run(() =>
+			{
+				using System.Net.Sockets.TcpClient peer = proxy.AcceptTcpClient();
+				peer.GetStream().ReadExactly(new byte[9]); // SOCKS4 request with an empty user id
+				peer.GetStream().Write(new byte[] { 0 });
+				Thread.Sleep(200);
+				peer.GetStream().Write(new byte[] { 90, 0, 0, 0, 0, 0, 0 });
+			});
+			IFtpConnection connection = socketConnection ? new SocketConnection() : new SecureConnection();
+			connection.OpenOutgoing("127.0.0.1", 21, 5000, 0, ProxyTypes.Socks4, "127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port, "", "");
+			Assert.True(connection.Open);
+			reply.Wait();
+			connection.Close();
+			proxy.Stop();
 		}
 
 		[Theory]
