@@ -213,6 +213,7 @@ namespace Veltario.Ftp
         {
             if( disposing )
             {
+                Disconnect();
                 if (components != null) 
                 {
                     components.Dispose();
@@ -1031,6 +1032,9 @@ namespace Veltario.Ftp
                 string fullName= LocalDirInfo.FullName + Path.DirectorySeparatorChar + localFile;
                 FileInfo dlFile=new FileInfo(fullName);
                 FtpException caught=null;
+                // the local file stays inside the local directory, whatever name a listing gives
+                if (Path.GetRelativePath(LocalDirInfo.FullName, dlFile.FullName).Split(Path.DirectorySeparatorChar)[0] == PARENTDIR)
+                    throw new FtpException("Local file outside the local directory: " + localFile);
         
                 CheckTree(dlFile);
                 Stream streamOut=OutputStream(dlFile); 
@@ -1132,6 +1136,7 @@ namespace Veltario.Ftp
                         PrepareDataConnection("REST "+offset, false, true);
                         // then issue the RETR command (RFC-959, p.25)
                         IssueCommand("RETR " + remoteName, true, false);
+                        if (!passive) data.OpenIncoming(timeout,linger);   // the server connects after RETR
                         t1 = (DateTime.Now.Ticks -621355968000000000)/10000;
                         offset = Transmit(streamIn = data.InputStream,streamOut,TransmitModes.Download,
                             transferMode, offset, turnTime);
@@ -1352,6 +1357,7 @@ namespace Veltario.Ftp
                         PrepareDataConnection("REST "+offset, false, true);
                         // then issue the STOR command (RFC-959, p.25)
                         IssueCommand("STOR " + remoteName, true, true);
+                        if (!passive) data.OpenIncoming(timeout,linger);   // the server connects after STOR
                     }
                     long t1,t2;
                     t1 = (DateTime.Now.Ticks -621355968000000000)/10000;
@@ -1716,8 +1722,8 @@ namespace Veltario.Ftp
                 // this could be the directory the user logged into by default
                 CWD(remoteDir);
 
-                // set up the default transfer type to binary
-                IssueCommand("TYPE I", false, false);
+                // set up the transfer type: ASCII when it was set so before connecting, else binary
+                IssueCommand(transferMode == TransferModes.Ascii ? "TYPE A" : "TYPE I", false, false);
             }
         }
         
@@ -1792,7 +1798,8 @@ namespace Veltario.Ftp
 			}
             IssueCommand(x, a, b);
 
-            if (!passive) data.OpenIncoming(timeout,linger);       // wait until connect
+            // wait until connect; after REST the caller waits once RETR or STOR is sent
+            if (!passive && !x.StartsWith("REST ")) data.OpenIncoming(timeout,linger);
         }
         /// <summary>true if the process was interrupted</summary>
         /// <returns>interrupt flag</returns>

@@ -59,6 +59,14 @@ namespace Veltario.Ftp.Tests
 			ftp.WireEncoding = Encoding.Latin1;
 			ftp.Upload("text.txt");
 			Assert.Equal(Encoding.Latin1.GetBytes("ab\r\ncafé\r\n"), File.ReadAllBytes(server.Remote("ascii-up/text.txt")));
+
+			using Ftp early = server.Client();
+			early.TransferMode = TransferModes.Ascii; // before Connect: the server goes to TYPE A too
+			early.Connect();
+			early.RemoteDir = "ascii-up";
+			File.WriteAllText(Local(early, "early.txt"), "ab\n");
+			early.Upload("early.txt");
+			Assert.Equal("ab\n", File.ReadAllText(server.Remote("ascii-up/early.txt")));
 		}
 
 		[Fact]
@@ -122,19 +130,22 @@ namespace Veltario.Ftp.Tests
 			Assert.Equal(new[] { "local.bin 8", "renamed.bin 8", "bytes.bin 2", "bytes.bin 1" }, seen);
 		}
 
-		[Fact]
-		public void ResumeCompletesPartialFiles()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void ResumeCompletesPartialFiles(bool passive)
 		{
-			using Ftp ftp = ConnectedIn("resume");
-			File.WriteAllBytes(server.Remote("resume/down.bin"), Binary);
+			using Ftp ftp = ConnectedIn("resume" + passive);
+			ftp.Passive = passive;
+			File.WriteAllBytes(server.Remote("resume" + passive + "/down.bin"), Binary);
 			File.WriteAllBytes(Local(ftp, "down.bin"), new byte[] { 0, 1, 13 });
 			ftp.ResumeDownload("down.bin", 3);
 			Assert.Equal(Binary, File.ReadAllBytes(Local(ftp, "down.bin")));
 
 			File.WriteAllBytes(Local(ftp, "up.bin"), Binary);
-			File.WriteAllBytes(server.Remote("resume/up.bin"), new byte[] { 0, 1, 13, 10 });
+			File.WriteAllBytes(server.Remote("resume" + passive + "/up.bin"), new byte[] { 0, 1, 13, 10 });
 			ftp.ResumeUpload("up.bin", 4);
-			Assert.Equal(Binary, File.ReadAllBytes(server.Remote("resume/up.bin")));
+			Assert.Equal(Binary, File.ReadAllBytes(server.Remote("resume" + passive + "/up.bin")));
 		}
 
 		[Fact]
@@ -147,6 +158,9 @@ namespace Veltario.Ftp.Tests
 			Assert.Equal(new[] { "a.txt", "c.log" }, Names(ftp.LocalDir));
 			ftp.MDownload("b*");
 			Assert.Equal(new[] { "a.txt", "b.txt", "c.log" }, Names(ftp.LocalDir));
+			File.WriteAllText(server.Remote("escape.txt"), "outside");
+			Assert.Throws<FtpException>(() => ftp.MDownload(new[] { "../escape.txt" }.GetEnumerator()));
+			Assert.False(File.Exists(Path.Combine(ftp.LocalDir, "..", "escape.txt")));
 
 			Directory.CreateDirectory(server.Remote("many-up"));
 			ftp.RemoteDir = "/many-up";
