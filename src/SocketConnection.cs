@@ -80,9 +80,9 @@ namespace Veltario.Ftp
 			{
 				try
 				{
-					// The cast picks the derived TcpClient's LocalEndpoint; any failure, including
-					// no socket, yields an empty string.
-					return ((IPEndPoint) ((TcpClient) Socket).LocalEndpoint).Address.ToString();
+					// The socket's own endpoint, for connected and accepted clients alike; any failure,
+					// including no socket, yields an empty string.
+					return ((IPEndPoint) Socket.Client.LocalEndPoint).Address.ToString();
 				}
 				catch (Exception)
 				{
@@ -109,7 +109,7 @@ namespace Veltario.Ftp
 				try
 				{
 					// Returns null instead of throwing when there is no open socket.
-					return ((IPEndPoint) ((TcpClient) Socket).LocalEndpoint).Address;
+					return ((IPEndPoint) Socket.Client.LocalEndPoint).Address;
 				}
 				catch (Exception)
 				{
@@ -216,6 +216,7 @@ namespace Veltario.Ftp
 			}
 			catch (Exception ex)
 			{
+				CloseSocket(); // a failed proxy handshake leaves no open socket behind
 				throw new FtpException(ex.Message, ex);
 			}
 		}

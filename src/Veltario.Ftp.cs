@@ -380,7 +380,7 @@ namespace Veltario.Ftp
 			}
 		}
 		public virtual void Close () {
-			if (!Open) return;
+			if (!Open && this.listener == null) return;
 			shutdown(ref this.socket); // close resource
 			shutdown(ref this.listener); // close resource
 			this.stream = null;
