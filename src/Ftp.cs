@@ -23,11 +23,11 @@ namespace Veltario.Ftp
         /// <summary>Default Blocksize</summary>
         private const int BLOCK_SIZE = 8192;
         /// <summary>Default FTP port</summary>
-        private const int DATA_SERVICE_PORT = 21;
+        private const int DEFAULT_FTP_PORT = 21;
         /// <summary>Connection Service Port</summary>
         private const int CONNECTION_SERVICE_PORT = 22;
-        /// <summary>Acsii Transfer MODE</summary>
-        private const string ASCII = "1";
+        /// <summary>Preliminary reply code</summary>
+        private const string PRELIMINARY_REPLY = "1";
         /// <summary>Image Transfer Mode</summary>
         private const string IMAGE = "2";
         /// <summary>Text Transfer Mode</summary>
@@ -40,7 +40,7 @@ namespace Veltario.Ftp
         private const string CRLF = "\r\n";
         /// <summary>Default Data Port</summary>
         private const int NO_VALUE = 0;
-        /// <summary>HTTP port number</summary>
+        /// <summary>Default proxy port</summary>
         private const int DEFAULT_PSERVER_PORT = 1080;
         /// <summary>Current Directory Indicator</summary>
         private const string CURDIR = ".";
@@ -56,9 +56,9 @@ namespace Veltario.Ftp
         /// <summary>Data Connection</summary>
         private IFtpConnection data;
         /// <summary>Command connection reader</summary>
-        private StreamReader cONTROL_IN;
+        private StreamReader controlIn;
         /// <summary>Command connection writer</summary>
-        private StreamWriter cONTROL_OUT;
+        private StreamWriter controlOut;
         /// <summary>Remote Directory</summary>
         private String remoteDir;
         /// <summary>Proxy Type</summary>
@@ -146,7 +146,7 @@ namespace Veltario.Ftp
         /// <param name="host">hostname</param>
         /// <param name="user">username</param>
         /// <param name="pwd">password</param>
-        public Ftp(string host, string user, string pwd) : this (host, user, pwd, DATA_SERVICE_PORT)
+        public Ftp(string host, string user, string pwd) : this (host, user, pwd, DEFAULT_FTP_PORT)
         {
         }
         /// <summary>
@@ -1078,7 +1078,7 @@ namespace Veltario.Ftp
         {
             lock(this)
             {
-                long turnTime = -1;
+                long size = -1;
 
                 TransferModes transferMode=TransferModes.Binary;
                 if(this.transferMode==TransferModes.Auto)
@@ -1114,7 +1114,7 @@ namespace Veltario.Ftp
                 // get the size of the file we are transfering if possible
                 try
                 {
-                    turnTime = GetFileSize(remoteName);
+                    size = GetFileSize(remoteName);
                 }
                 catch (Exception) {} 
                 
@@ -1128,7 +1128,7 @@ namespace Veltario.Ftp
                         PrepareDataConnection("RETR " + remoteName, true, false);
                         t1 = (DateTime.Now.Ticks - 621355968000000000)/10000;
                         offset = Transmit(streamIn = data.InputStream,streamOut,TransmitModes.Download,
-                            transferMode, offset, turnTime);
+                            transferMode, offset, size);
                         t2 = ((DateTime.Now.Ticks -621355968000000000)/10000) - t1;
                     }
                     else
@@ -1139,7 +1139,7 @@ namespace Veltario.Ftp
                         if (!passive) data.OpenIncoming(timeout,linger);   // the server connects after RETR
                         t1 = (DateTime.Now.Ticks -621355968000000000)/10000;
                         offset = Transmit(streamIn = data.InputStream,streamOut,TransmitModes.Download,
-                            transferMode, offset, turnTime);
+                            transferMode, offset, size);
                         t2 = ((DateTime.Now.Ticks -621355968000000000)/10000) - t1;
                     }
                     OnFtpDownload(this,new FtpDownloadEventArgs(remoteName,offset,t2));
@@ -1147,7 +1147,7 @@ namespace Veltario.Ftp
                 finally 
                 {
                     data.Close();
-                    if (IsOk())  // check if the tranfser completed ok      
+                    if (IsPreliminary())  // check if the tranfser completed ok      
                         read_response();
                 }
         
@@ -1197,23 +1197,23 @@ namespace Veltario.Ftp
                 {
                     FileInfo ret=new FileInfo(LocalDirInfo.FullName + Path.DirectorySeparatorChar + localFile);
                     FileInfo part=new FileInfo((DateTime.Now.Ticks-621355968000000000)/10000+".tmp");
-                    FileStream targetFile=null,sourceFile=null;
+                    FileStream partStream=null,localStream=null;
                     BufferedStream bsfd=null;
                 
                     try 
                     {
-                        targetFile = new FileStream(part.FullName,FileMode.Create);
+                        partStream = new FileStream(part.FullName,FileMode.Create);
                         TargetPath = ret.FullName; // save the file name for download event
                         TargetFile = remoteFile;
-                        Download(targetFile,remoteFile,off);
+                        Download(partStream,remoteFile,off);
                         // append the downloaded part to the local file from the resume position
-                        sourceFile = new FileStream(ret.FullName, FileMode.OpenOrCreate,FileAccess.ReadWrite);
-                        sourceFile.Seek(off,SeekOrigin.Begin);
+                        localStream = new FileStream(ret.FullName, FileMode.OpenOrCreate,FileAccess.ReadWrite);
+                        localStream.Seek(off,SeekOrigin.Begin);
                         bsfd = new BufferedStream(new FileStream(part.FullName,FileMode.Open,FileAccess.Read));
                         byte []buffer=new byte[8096];
                         int l;
                         while ((l = bsfd.Read(buffer,0,buffer.Length)) > 0)
-                            sourceFile.Write(buffer,0,l);
+                            localStream.Write(buffer,0,l);
                     }catch (IOException ex)
                     {
                         throw new FtpException(ex.Message,ex);
@@ -1222,9 +1222,9 @@ namespace Veltario.Ftp
                     {
                         TargetPath = null;
                         TargetFile = null;
-                        if (targetFile != null) targetFile.Close();
+                        if (partStream != null) partStream.Close();
                         if (bsfd != null) bsfd.Close();
-                        if (sourceFile != null) sourceFile.Close();
+                        if (localStream != null) localStream.Close();
                         if (File.Exists(part.FullName))
                             File.Delete(part.FullName);
                         else if (Directory.Exists(part.FullName))
@@ -1295,7 +1295,7 @@ namespace Veltario.Ftp
                         // don't download the . and ..
                         if(!file.IsDirectory)                                   // if file download 
                             Download(file.Filename);
-                        else if(!IsRealDir(file))                               // if dir down recursively
+                        else if(!IsSpecialDir(file))                               // if dir down recursively
                             DownloadDir(file.Filename);
                     }
                 }
@@ -1369,7 +1369,7 @@ namespace Veltario.Ftp
                 finally
                 {
                     data.Close();
-                    if (IsOk())  // check if the transfer completed ok
+                    if (IsPreliminary())  // check if the transfer completed ok
                         read_response();
                 }
             }
@@ -1643,7 +1643,7 @@ namespace Veltario.Ftp
                         // check if file or directory
                         if(File.Exists(file.FullName))
                             Upload(file);               // upload file
-                        else if(!IsRealDir(file))
+                        else if(!IsSpecialDir(file))
                             UploadDir(file);            // recursive call for each directory
                     }
                 }
@@ -1688,7 +1688,7 @@ namespace Veltario.Ftp
                 OnFtpConnection(this,new FtpConnectEventArgs(hostname));
                 Init_Connection();
                 CheckResponse(true,false);
-                if (IsOk())
+                if (IsPreliminary())
                     CheckResponse(false,false);
 
                 connectionType.Authenticate(this,command,data);
@@ -1774,10 +1774,10 @@ namespace Veltario.Ftp
         /// <summary>
         /// opens the data connection and issues a command over the control connection
         /// </summary>
-        /// <param name="x">command to issue</param>
-        /// <param name="a">command response parsed</param>
-        /// <param name="b">command check</param>
-        private void PrepareDataConnection(string x, bool a, bool b)
+        /// <param name="transferCommand">command to issue</param>
+        /// <param name="check">check the response or not</param>
+        /// <param name="make">make check after the response or not</param>
+        private void PrepareDataConnection(string transferCommand, bool check, bool make)
 		{
 			// if data connections are passive, then we have to send PASV command
 			// then we get host and ip of the server to connect to.
@@ -1796,10 +1796,10 @@ namespace Veltario.Ftp
 				data.PrepareIncoming(command.Address,dataPort,timeout);
 				IssueCommand("PORT " + HostData, false, false);
 			}
-            IssueCommand(x, a, b);
+            IssueCommand(transferCommand, check, make);
 
             // wait until connect; after REST the caller waits once RETR or STOR is sent
-            if (!passive && !x.StartsWith("REST ")) data.OpenIncoming(timeout,linger);
+            if (!passive && !transferCommand.StartsWith("REST ")) data.OpenIncoming(timeout,linger);
         }
         /// <summary>true if the process was interrupted</summary>
         /// <returns>interrupt flag</returns>
@@ -1817,12 +1817,12 @@ namespace Veltario.Ftp
         /// </summary>
         /// <param name="din">input stream</param>
         /// <param name="dout">output stream</param>
-        /// <param name="tM">transmit mode</param>
-        /// <param name="tMo">transfer mode</param>
+        /// <param name="transmitMode">transmit mode</param>
+        /// <param name="transferMode">transfer mode</param>
         /// <param name="offset">initial offset</param>
         /// <param name="size">file size</param>
         /// <returns>number of bytes transferred</returns>
-        private long Transmit(Stream din,Stream dout,TransmitModes tM,TransferModes tMo,long offset, long size) 
+        private long Transmit(Stream din,Stream dout,TransmitModes transmitMode,TransferModes transferMode,long offset, long size) 
         {
             long ret = 0;
             BufferedStream ddin=new BufferedStream(din);		// buffered reader
@@ -1830,10 +1830,10 @@ namespace Veltario.Ftp
 
             try 
             {
-                    if(tMo==TransferModes.Binary)
-                        ret = Image(ddin,ddout,tM, offset,size);
+                    if(transferMode==TransferModes.Binary)
+                        ret = Image(ddin,ddout,transmitMode, offset,size);
                     else
-                        ret = Ascii(ddin,ddout,tM, offset, size);
+                        ret = Ascii(ddin,ddout,transmitMode, offset, size);
             }
             catch(IOException e)
             {
@@ -2021,7 +2021,7 @@ namespace Veltario.Ftp
             {
                 if (cIn != null) cIn.Close();
                 data.Close();         // close the data connection
-                if (IsOk())           // check the response from the server
+                if (IsPreliminary())           // check the response from the server
                     read_response();
             }
             return sb.ToString();
@@ -2104,7 +2104,7 @@ namespace Veltario.Ftp
                 {
                     if (cIn != null) cIn.Close();
                     data.Close();         // close the data connection
-                    if (IsOk())           // check the response from the server
+                    if (IsPreliminary())           // check the response from the server
                         read_response();
                 }
             }
@@ -2144,7 +2144,7 @@ namespace Veltario.Ftp
                 {
                     if (cIn != null) cIn.Close();
                     data.Close();         // close the data connection
-                    if (IsOk())           // check the response from the server
+                    if (IsPreliminary())           // check the response from the server
                         read_response();
                 }
             }
@@ -2237,10 +2237,10 @@ namespace Veltario.Ftp
         {
             Stream bis=command.InputStream;
             StreamReader osr=CreateReader(bis);
-            cONTROL_IN = new StreamReader(osr.BaseStream, osr.CurrentEncoding);
+            controlIn = new StreamReader(osr.BaseStream, osr.CurrentEncoding);
             Stream bos =command.OutputStream;
             StreamWriter osw=CreateWriter(bos);
-            cONTROL_OUT = new StreamWriter(osw.BaseStream, osw.Encoding);
+            controlOut = new StreamWriter(osw.BaseStream, osw.Encoding);
         } // End of Init_Connection()
     
         /// <summary>
@@ -2255,7 +2255,7 @@ namespace Veltario.Ftp
             {
             issue_command(command);
             read_response();
-            if(IsOk()) read_response();
+            if(IsPreliminary()) read_response();
             return response;
             }
         } // End of IssueCommand(String command) 
@@ -2270,7 +2270,7 @@ namespace Veltario.Ftp
             lock(this)
             {
             IssueCommand(command,true,true);
-            if (IsOk()) CheckResponse(false,true);
+            if (IsPreliminary()) CheckResponse(false,true);
             return response;
             }
         } // End of IssueCommandCheck(String command)
@@ -2299,8 +2299,8 @@ namespace Veltario.Ftp
             catch (Exception) {}
             command.Close();
             command.Protect = false;
-            cONTROL_IN=null;
-            cONTROL_OUT=null;
+            controlIn=null;
+            controlOut=null;
         } // End of close_connection
 
         /// <summary>this procedure performs all actual sending of the commands
@@ -2315,8 +2315,8 @@ namespace Veltario.Ftp
             OnFtpCommandEvent(this,new FtpCommandEventArgs(command));
             try 
             {
-                cONTROL_OUT.Write(command + CRLF);
-                cONTROL_OUT.Flush();
+                controlOut.Write(command + CRLF);
+                controlOut.Flush();
                 DebugWrite(command != null && command.StartsWith("PASS ") ? "PASS ****" : command);
             }
             catch (IOException e) 
@@ -2349,9 +2349,9 @@ namespace Veltario.Ftp
                 throw new FtpException(response); // there was an error
         } // End of CheckResponse
 
-        private bool IsMultilineResponse(string a)
+        private bool IsMultilineResponse(string line)
         {
-            return (a!=null && a.Length>3 && a[3]=='-');
+            return (line!=null && line.Length>3 && line[3]=='-');
         }
         /// <summary>
         /// read the response from the control connection
@@ -2363,7 +2363,7 @@ namespace Veltario.Ftp
             StringBuilder responseString = new StringBuilder();
             try 
             {
-                line = cONTROL_IN.ReadLine();
+                line = controlIn.ReadLine();
                 DebugWrite(line);
                 if (line != null) 
                     responseString.Append(line).Append(CRLF);
@@ -2396,7 +2396,7 @@ namespace Veltario.Ftp
             for (;;)
             {
                 string line = null;
-                if ((line=cONTROL_IN.ReadLine()) == null)
+                if ((line=controlIn.ReadLine()) == null)
                     break;
                 DebugWrite(line);
                 if (line != null) 
@@ -2411,10 +2411,10 @@ namespace Veltario.Ftp
         /// check the response code to find out if the last reply is a preliminary reply
         /// </summary>
         /// <returns>true if response starts with 1</returns>
-        private bool IsOk()
+        private bool IsPreliminary()
         {
-            return response.StartsWith(ASCII);
-        } // End of IsOk()
+            return response.StartsWith(PRELIMINARY_REPLY);
+        } // End of IsPreliminary()
         /// <summary>
         /// Creates an input stream for the local file
         /// </summary>
@@ -2558,19 +2558,19 @@ namespace Veltario.Ftp
         /// <summary>
         /// Parses the port data from the response returned
         /// </summary>
-        /// <param name="org">Array of numbers representing the host number followed by the port number
+        /// <param name="reply">Array of numbers representing the host number followed by the port number
         /// that the server returns through the reply</param>
         /// <returns>Two arrays in one of numbers, the first portion is the host addres and the next two is the port number.
         /// </returns>
-        private string[] ParsePortNums(string org)
+        private string[] ParsePortNums(string reply)
         {
-            int leftBracket=org.IndexOf("(");
+            int leftBracket=reply.IndexOf("(");
             while (true)
             {
-                int rightBracket=org.IndexOf(")",leftBracket);
+                int rightBracket=reply.IndexOf(")",leftBracket);
                 if(leftBracket == -1 || rightBracket == -1)
                     throw new FtpException("Wrong host & port for passive connection");
-                Tokenizer tk=new Tokenizer(org.Substring(leftBracket+1,rightBracket-(leftBracket+1)),",");
+                Tokenizer tk=new Tokenizer(reply.Substring(leftBracket+1,rightBracket-(leftBracket+1)),",");
                 int cnt=tk.Count;
                 if(cnt<6)
                     throw new FtpException("Wrong host & port for passive connection");
@@ -2579,18 +2579,18 @@ namespace Veltario.Ftp
                     hostPort[i]=tk.NextToken();
                 return hostPort;
             }
-        } // End of ParsePortNums(String org)
+        } // End of ParsePortNums(String reply)
 
         /// <summary>
         /// Deletes the directory and the files and directories underneath it
         /// </summary>
-        /// <param name="a">directory to delete</param>
-        private void recursive_delete(string a)
+        /// <param name="dir">directory to delete</param>
+        private void recursive_delete(string dir)
         {
             lock(this)
             {
                 string fd= PWD();       // save the cwd
-                CWD(a);
+                CWD(dir);
                 ArrayList files=GetDirListingArray("");
                 for (int i=0;i<files.Count;i++)
                 {
@@ -2605,10 +2605,10 @@ namespace Veltario.Ftp
                         DeleteFile(name);
                 }
                 CWD(fd);          // return to the start cwd
-                if (!a.Equals(CURDIR) && !a.Equals(PARENTDIR)) // this dir is not /. or /..
-                        DeleteDir(a,false);
+                if (!dir.Equals(CURDIR) && !dir.Equals(PARENTDIR)) // this dir is not /. or /..
+                        DeleteDir(dir,false);
             }
-        } // End of recursive_delete(String a)
+        } // End of recursive_delete(String dir)
 
         /// <summary>
         /// Return true if we have an error
@@ -2623,33 +2623,33 @@ namespace Veltario.Ftp
         /// <summary>
         /// Checks whether the file is a directory . or ..
         /// </summary>
-        /// <param name="a">directory to check</param>
+        /// <param name="entry">directory to check</param>
         /// <returns>true if the directory is a special . or .. </returns>
-        private static bool IsRealDir(FtpFile a)
+        private static bool IsSpecialDir(FtpFile entry)
         {
-            string file=(a).Filename;
+            string file=entry.Filename;
             return (file.Equals(CURDIR) || file.Equals(PARENTDIR));
-        } // End of IsRealDir(FtpFile a)
+        } // End of IsSpecialDir(FtpFile entry)
         /// <summary>
         /// Checks whether the file is a directory . or ..
         /// </summary>
-        /// <param name="a">directory to check</param>
+        /// <param name="entry">directory to check</param>
         /// <returns>true if the directory is a special . or .. </returns>
-        private static bool IsRealDir(FileInfo a)
+        private static bool IsSpecialDir(FileInfo entry)
         {
-            string file=(a).Name;
+            string file=entry.Name;
             return (file.Equals(CURDIR) || file.Equals(PARENTDIR));
-        } // End of IsRealDir(FileInfo a)
+        } // End of IsSpecialDir(FileInfo entry)
 
         /// <summary>
         /// checks that a local directory exists creating it if necessary
         /// </summary>
-        /// <param name="a">directory to check in the form /dir/dir/.../file</param>
-        private void CheckTree(FileInfo a)
+        /// <param name="file">directory to check in the form /dir/dir/.../file</param>
+        private void CheckTree(FileInfo file)
         {
             lock(this)
             {
-                string parent=a.DirectoryName;                    // get the parent
+                string parent=file.DirectoryName;                    // get the parent
                 FileInfo fd = new FileInfo(parent);
                 if(!(File.Exists(fd.FullName)  || Directory.Exists(fd.FullName)))
                 {
@@ -2657,7 +2657,7 @@ namespace Veltario.Ftp
                     Directory.CreateDirectory(fd.FullName);
                 }
             }
-        } // End of CheckTree(FileInfo a)
+        } // End of CheckTree(FileInfo file)
         
         /// <summary>
         /// strip a trailing '/' or '\\' from the incoming dir path and return its last element
