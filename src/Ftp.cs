@@ -83,15 +83,15 @@ namespace Veltario.Ftp
         private FtpProgressEventHandler onFtpProgressEvent;
 
         /// <summary>Connection timeout</summary>
-        private int timeout = 30000;
+        private int timeout = DEFAULT_TIMEOUT;
         /// <summary>Connection linger</summary>
         private int linger = 0;
         /// <summary>Transfer block size</summary>
-        private int blockTransferSize = 8192;
+        private int blockTransferSize = BLOCK_SIZE;
         /// <summary>Host name</summary>
         private string hostname = string.Empty;
         /// <summary>Connection port</summary>
-        private int port = 21;
+        private int port = DEFAULT_FTP_PORT;
         /// <summary>Username</summary>
         private string username = string.Empty;
         /// <summary>Password</summary>
@@ -117,7 +117,7 @@ namespace Veltario.Ftp
         /// <summary>Transfer mode</summary>
         private TransferModes transferMode = TransferModes.Binary;
         /// <summary>Incoming data port</summary>
-        private int dataPort = 0;
+        private int dataPort = NO_VALUE;
         /// <summary>Local directory</summary>
         private FileInfo localDir = null;
         /// <summary>Listing parser</summary>
@@ -125,7 +125,7 @@ namespace Veltario.Ftp
         /// <summary>Proxy host name</summary>
         private string pHostname = string.Empty;
         /// <summary>Proxy port</summary>
-        private int pPort = 1080;
+        private int pPort = DEFAULT_PSERVER_PORT;
         /// <summary>Proxy username</summary>
         private string pUsername = string.Empty;
         /// <summary>Proxy password</summary>
@@ -947,7 +947,7 @@ namespace Veltario.Ftp
             /// <param name="dataConnection">data connection</param>
             public override void Authenticate(Ftp ftp, IFtpConnection cmdConnection, IFtpConnection dataConnection)
             {
-                // tell the server that we are about to use an encrypted connection: RCF2228
+                // tell the server that we are about to use an encrypted connection: RFC 2228
                 ftp.IssueCommandCheck("AUTH TLS");
 
                 // secure the control connection since the server will now also protect it
@@ -956,7 +956,7 @@ namespace Veltario.Ftp
                 // now perform the login exchange applying encryption
                 base.Authenticate(ftp, cmdConnection, dataConnection);
 
-                // set protection buffer test: RCF2228
+                // set protection buffer test: RFC 2228
                 ftp.IssueCommandCheck("PBSZ 0");
 
                 // set the protection level to private
@@ -989,7 +989,7 @@ namespace Veltario.Ftp
                 base.Authenticate(ftp, cmdConnection, dataConnection);
                 try 
                 {
-                    // set protection buffer test: RCF2228
+                    // set protection buffer test: RFC 2228
                     ftp.IssueCommandCheck("PBSZ 0");
 
                     // set the protection level to private
@@ -1126,10 +1126,10 @@ namespace Veltario.Ftp
                     if (offset <= 0)
                     { // not resuming: must issue a RETR command first
                         PrepareDataConnection("RETR " + remoteName, true, false);
-                        t1 = (DateTime.Now.Ticks - 621355968000000000)/10000;
+                        t1 = (DateTime.Now.Ticks - DateTime.UnixEpoch.Ticks)/TimeSpan.TicksPerMillisecond;
                         offset = Transmit(streamIn = data.InputStream,streamOut,TransmitModes.Download,
                             transferMode, offset, size);
-                        t2 = ((DateTime.Now.Ticks -621355968000000000)/10000) - t1;
+                        t2 = ((DateTime.Now.Ticks - DateTime.UnixEpoch.Ticks)/TimeSpan.TicksPerMillisecond) - t1;
                     }
                     else
                     {   // send the restart
@@ -1137,10 +1137,10 @@ namespace Veltario.Ftp
                         // then issue the RETR command (RFC-959, p.25)
                         IssueCommand("RETR " + remoteName, true, false);
                         if (!passive) data.OpenIncoming(timeout,linger);   // the server connects after RETR
-                        t1 = (DateTime.Now.Ticks -621355968000000000)/10000;
+                        t1 = (DateTime.Now.Ticks - DateTime.UnixEpoch.Ticks)/TimeSpan.TicksPerMillisecond;
                         offset = Transmit(streamIn = data.InputStream,streamOut,TransmitModes.Download,
                             transferMode, offset, size);
-                        t2 = ((DateTime.Now.Ticks -621355968000000000)/10000) - t1;
+                        t2 = ((DateTime.Now.Ticks - DateTime.UnixEpoch.Ticks)/TimeSpan.TicksPerMillisecond) - t1;
                     }
                     OnFtpDownload(this,new FtpDownloadEventArgs(remoteName,offset,t2));
                 }
@@ -1196,7 +1196,7 @@ namespace Veltario.Ftp
                 else
                 {
                     FileInfo ret=new FileInfo(LocalDirInfo.FullName + Path.DirectorySeparatorChar + localFile);
-                    FileInfo part=new FileInfo((DateTime.Now.Ticks-621355968000000000)/10000+".tmp");
+                    FileInfo part=new FileInfo((DateTime.Now.Ticks - DateTime.UnixEpoch.Ticks)/TimeSpan.TicksPerMillisecond+".tmp");
                     FileStream partStream=null,localStream=null;
                     BufferedStream bsfd=null;
                 
@@ -1360,10 +1360,10 @@ namespace Veltario.Ftp
                         if (!passive) data.OpenIncoming(timeout,linger);   // the server connects after STOR
                     }
                     long t1,t2;
-                    t1 = (DateTime.Now.Ticks -621355968000000000)/10000;
+                    t1 = (DateTime.Now.Ticks - DateTime.UnixEpoch.Ticks)/TimeSpan.TicksPerMillisecond;
                     offset = Transmit(fd, data.OutputStream, 
                         TransmitModes.Upload,transferMode,offset, length);
-                    t2 = ((DateTime.Now.Ticks -621355968000000000)/10000) - t1;
+                    t2 = ((DateTime.Now.Ticks - DateTime.UnixEpoch.Ticks)/TimeSpan.TicksPerMillisecond) - t1;
                     OnFtpUpload(this,new FtpDownloadEventArgs(remoteName,offset,t2));
                 }
                 finally
@@ -1619,8 +1619,7 @@ namespace Veltario.Ftp
                 FtpException caught = null;
                 // check if local dir exists
                 string oldDir = RemoteDir;
-                FileInfo fd = localDir;
-                if (!(File.Exists(fd.FullName) || Directory.Exists(localDir.FullName)))
+                if (!(File.Exists(localDir.FullName) || Directory.Exists(localDir.FullName)))
                 {
                     throw new FtpException("Local file or directory "+localDir.FullName+" does not exist.");
                 }
@@ -1701,7 +1700,7 @@ namespace Veltario.Ftp
                     {
                         string s=IssueCommandCheck("SYST");
                         Tokenizer tok=new Tokenizer(s);
-                        string dummy=tok.NextToken();
+                        tok.NextToken();
                         string sysType=tok.NextToken();
                         if (sysType.ToUpper().Equals("UNIX".ToUpper()))
                             FtpFileParser = new UnixParser();
@@ -1927,7 +1926,7 @@ namespace Veltario.Ftp
             {
                 IssueCommand("SIZE "+remoteName, false, false);
                 Tokenizer tok=new Tokenizer(response);
-                string dummy=tok.NextToken();
+                tok.NextToken();
                 string resp=tok.NextToken();
                 try 
                 {
@@ -1951,7 +1950,7 @@ namespace Veltario.Ftp
             {
                 IssueCommand("MDTM "+remoteName, false, false);
                 Tokenizer tok=new Tokenizer(response);
-                string dummy=tok.NextToken();
+                tok.NextToken();
                 string resp=tok.NextToken();
                 DateTimeFormatInfo format=new System.Globalization.DateTimeFormatInfo();
                 format.FullDateTimePattern="%yyyyMMddHHmmss";
@@ -2503,7 +2502,7 @@ namespace Veltario.Ftp
         {
             lock(this)
             {
-                if (debug && line != null && line.Trim().Length != 0 && debug)
+                if (debug && line != null && line.Trim().Length != 0)
                     if (debugOut == null)
                         Console.WriteLine(line);
                     else
