@@ -69,7 +69,7 @@ namespace Veltario.Ftp
 				);
 				dir = dirFile.FullName;
 			}
-			currDir=(new StringBuilder(dir)).ToString();
+			currDir=dir;
 			for(int i=0; i<MAX_RECURSE; i++) pos[i]=0;
 			this.filter = ((new StringBuilder(filter)).ToString());
 			this.recurse = recurse;
@@ -213,13 +213,9 @@ namespace Veltario.Ftp
           // match and return? 
           if(matchDirs) {
             // With matchDirs, the pattern must match the whole path, not just the file name.
-            matched = Match(
-              (new StringBuilder(filter)).ToString(),
-              newf.FullName);
+            matched = Match(filter, newf.FullName);
           } else {
-            matched = Match(
-              (new StringBuilder(filter)).ToString(),
-              newf.Name);
+            matched = Match(filter, newf.Name);
           }
           pos[hier]=pos[hier]+1;
           if(matched) {

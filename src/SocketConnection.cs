@@ -198,9 +198,9 @@ namespace Veltario.Ftp
 						// Both names resolve through DNS and take the first address; an empty
 						// address list throws and is wrapped below.
 						IPEndPoint remoteEndPoint = new IPEndPoint(
-							IPAddress.Parse(Dns.Resolve(host).AddressList[0].ToString()), port);
+							Dns.Resolve(host).AddressList[0], port);
 						IPEndPoint proxyEndPoint = new IPEndPoint(
-							IPAddress.Parse(Dns.Resolve(proxy).AddressList[0].ToString()), proxyPort);
+							Dns.Resolve(proxy).AddressList[0], proxyPort);
 						ProxyProvider provider = new ProxyProvider(type, proxyEndPoint, proxyUser, proxyPassword);
 						provider.Connect(out socket, remoteEndPoint);
 

@@ -50,14 +50,14 @@ namespace Veltario.Ftp
 					buffer = new byte[3 + proxyUser.Length + proxyPassword.Length]; 
 					
 					// The username starts at offset 2, right after the version and length bytes.
-					int index = Encoding.Default.GetBytes(proxyUser,
+					Encoding.Default.GetBytes(proxyUser,
 														  0,
 														  proxyUser.Length,
 														  buffer,
 														  2);
 					// The password starts after the username and its length byte, e.g. user "ab"
 					// puts it at offset 5.
-					index = Encoding.Default.GetBytes(proxyPassword,
+					Encoding.Default.GetBytes(proxyPassword,
 													  0, 
 													  proxyPassword.Length,
 													  buffer,
@@ -112,7 +112,7 @@ namespace Veltario.Ftp
 			int port = remoteEndPoint.Port;
 			// Port is written high byte first, e.g. 21 becomes 0x00 0x15.
 			bufRemote[bufRemote.Length - 2] = (byte)(port >> 8);
-			bufRemote[bufRemote.Length - 1] = (byte)(port & 0xFF); ;
+			bufRemote[bufRemote.Length - 1] = (byte)(port & 0xFF);
 
 			Send(bufRemote, 0, bufRemote.Length);
 

@@ -132,7 +132,7 @@ namespace Veltario.Ftp
 			{
 				// resolve symlink
 				file.LinkTarget = filename.Substring(filename.IndexOf(" ->") + 3).Trim();
-				filename = filename.Substring(0, (0) + (filename.IndexOf(" ->")));
+				filename = filename.Substring(0, filename.IndexOf(" ->"));
 			}
 			file.Filename = filename;
 			

@@ -97,13 +97,13 @@ namespace Veltario.Ftp
 			ArrayList ret = ArrayList.Synchronized(new ArrayList(10));
 			for (int i = 0; i < files.Count; ++i) {
 				FtpFile file = (FtpFile) files[i];
-				if (filemutch(file.Filename)) {
+				if (fileMatches(file.Filename)) {
 					ret.Add(file);
 				}
 			}
 			return ret;
 		}
-		private bool filemutch(string filename) {
+		private bool fileMatches(string filename) {
 			int index = filter.IndexOf(wildcard);
 			if (index == -1) {
 				return filename.Equals(filter);
@@ -355,7 +355,7 @@ namespace Veltario.Ftp
 				ensureNotOpenned();
 				try {
 					// accept connection
-					this.socket = (Org.Mentalis.Security.Ssl.SecureSocket)listener.Accept();
+					this.socket = listener.Accept();
 					// set socket parameters
 					setSocketOptions(this.socket, timeout, linger);
 				}
@@ -524,9 +524,9 @@ namespace Veltario.Ftp
 				if (authentications[0] != 5)
 					throw new System.IO.IOException(ErrorMessage + ": " + authentications[0]);
 				switch (authentications[1]) {
-					case (byte)0:
-					case (byte)1: return;
-					case (byte)2: { // Use this authentication method
+					case 0:
+					case 1: return;
+					case 2: { // Use this authentication method
 						authentications = new byte[3 + proxyUser.Length + proxyPassword.Length];
 						System.Text.Encoding.Default.GetBytes(proxyUser, 0, proxyUser.Length, authentications, 2);
 						System.Text.Encoding.Default.GetBytes(proxyPassword, 0, proxyPassword.Length, authentications, 3 + proxyUser.Length);
