@@ -463,9 +463,7 @@ namespace Veltario.Ftp
 			}
 			// a proxy may send its reply in several pieces: read until all of it has come
 			protected static void receive(Org.Mentalis.Security.Ssl.SecureSocket socket, byte[] buffer, int size) {
-				for (int read = 0, n; read < size; read += n)
-					if ((n = socket.Receive(buffer, read, size - read, SocketFlags.None)) == 0)
-						throw new System.IO.IOException("proxy closed the connection");
+				new SocketStream(socket).ReadExactly(buffer, 0, size);
 			}
 		}
 		private class Socks4Connector : Connector
